@@ -1,0 +1,52 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+public class PortTests
+{
+    static string ConfigIn(string root, string json)
+    {
+        string dir = Path.Combine(root, "app", "cs_console", "config");
+        Directory.CreateDirectory(dir);
+        string cfg = Path.Combine(dir, "cs_config.json");
+        File.WriteAllText(cfg, json);
+        return cfg;
+    }
+
+    static int ReadPort(string root) { return (int)Kit.Call(typeof(MainForm), null, "ReadPort", root); }
+
+    [Fact]
+    public void ReadPortFallsBackTo18800()
+    {
+        string root = Kit.TempDir();
+        Assert.Equal(18800, ReadPort(root));
+        ConfigIn(root, "{ \"port\": 80 }");
+        Assert.Equal(18800, ReadPort(root));
+        ConfigIn(root, "{ \"port\": 19001 }");
+        Assert.Equal(19001, ReadPort(root));
+    }
+
+    [Fact]
+    public void WritePortRewritesEveryPort()
+    {
+        string root = Kit.TempDir();
+        string cfg = ConfigIn(root, "{ \"port\":18800, \"web\": { \"port\" : 18801 } }");
+        Kit.Call(typeof(MainForm), null, "WritePort", root, 19002);
+        Assert.Equal("{ \"port\": 19002, \"web\": { \"port\": 19002 } }", File.ReadAllText(cfg));
+    }
+
+    [Fact]
+    public void FindFreePortPassesABusyPort()
+    {
+        TcpListener busy = new TcpListener(IPAddress.Loopback, 0);
+        busy.Start();
+        int p = ((IPEndPoint)busy.LocalEndpoint).Port;
+        try
+        {
+            int free = (int)Kit.Call(typeof(MainForm), null, "FindFreePort", p);
+            Assert.True(free > p);
+        }
+        finally { busy.Stop(); }
+    }
+}

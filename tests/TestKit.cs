@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+// 测试用的小工具：调私有成员、临时目录、127.0.0.1 上的应答服务器
+static class Kit
+{
+    const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
+    public static object Call(Type t, object obj, string name, params object[] args)
+    {
+        return t.GetMethod(name, All).Invoke(obj, args);
+    }
+
+    public static object Field(object obj, string name)
+    {
+        return obj.GetType().GetField(name, All).GetValue(obj);
+    }
+
+    public static string TempDir()
+    {
+        string d = Path.Combine(Path.GetTempPath(), "csguard-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+
+    public static int FreePort()
+    {
+        TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int p = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return p;
+    }
+}
+
+// 每个请求都用同一个状态码和正文回答，并记下请求数
+sealed class TestServer : IDisposable
+{
+    readonly HttpListener listener = new HttpListener();
+    public readonly string Url;
+    public int Requests;
+
+    public TestServer(int status, string body)
+    {
+        Url = "http://127.0.0.1:" + Kit.FreePort();
+        listener.Prefixes.Add(Url + "/");
+        listener.Start();
+        new Thread(delegate()
+        {
+            try
+            {
+                while (true)
+                {
+                    HttpListenerContext c = listener.GetContext();
+                    Interlocked.Increment(ref Requests);
+                    byte[] b = Encoding.UTF8.GetBytes(body);
+                    c.Response.StatusCode = status;
+                    c.Response.ContentType = "application/json; charset=utf-8";
+                    c.Response.OutputStream.Write(b, 0, b.Length);
+                    c.Response.Close();
+                }
+            }
+            catch { }
+        }) { IsBackground = true }.Start();
+    }
+
+    public void Dispose() { listener.Close(); }
+}
