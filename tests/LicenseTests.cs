@@ -20,6 +20,30 @@ public class LicenseTests
     }
 
     [Fact]
+    public void HeartbeatRefreshesExpiryOnlyWhenAccepted()
+    {
+        License.Dir = Kit.TempDir();
+        License.FilePath = Path.Combine(License.Dir, "license.dat");
+        License.Key = "ABCD1234";
+        DateTime before = DateTime.Now.AddDays(3);
+        License.Expire = before;
+        using (TestServer srv = new TestServer(403, "{\"ok\":false,\"error\":\"授权无效\"}"))
+        {
+            License.Api = srv.Url;
+            License.Heartbeat();
+            Assert.Equal(1, srv.Requests);
+            Assert.Equal(before, License.Expire);
+        }
+        using (TestServer srv = new TestServer(200, "{\"ok\":true,\"expireAt\":\"2030-01-02T03:04:05Z\"}"))
+        {
+            License.Api = srv.Url;
+            License.Heartbeat();
+            Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 5, DateTimeKind.Utc).ToLocalTime(), License.Expire);
+            Assert.Contains("2030-01-02T03:04:05Z", File.ReadAllText(License.FilePath));
+        }
+    }
+
+    [Fact]
     public void UsableKeepsSevenDayGrace()
     {
         License.Key = "ABCD1234";

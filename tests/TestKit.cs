@@ -73,3 +73,41 @@ sealed class TestServer : IDisposable
 
     public void Dispose() { listener.Close(); }
 }
+
+// 在自己的 STA 线程上跑窗体的消息循环；测试线程用 Do 在界面线程上操作它
+sealed class UiThread : IDisposable
+{
+    public System.Windows.Forms.Form Form;
+    readonly Thread thread;
+
+    public UiThread(Func<System.Windows.Forms.Form> make)
+    {
+        ManualResetEvent shown = new ManualResetEvent(false);
+        thread = new Thread(delegate()
+        {
+            Form = make();
+            Form.Shown += delegate { shown.Set(); };
+            System.Windows.Forms.Application.Run(Form);
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.IsBackground = true;
+        thread.Start();
+        if (!shown.WaitOne(20000)) throw new TimeoutException("窗体没有显示出来");
+    }
+
+    public T Do<T>(Func<T> f) { return (T)Form.Invoke(f); }
+    public void Do(Action a) { Form.Invoke(a); }
+
+    public static bool WaitFor(Func<bool> cond, int ms)
+    {
+        for (DateTime end = DateTime.Now.AddMilliseconds(ms); DateTime.Now < end; Thread.Sleep(200))
+            if (cond()) return true;
+        return cond();
+    }
+
+    public void Dispose()
+    {
+        try { Do(delegate { Form.Dispose(); System.Windows.Forms.Application.ExitThread(); }); } catch { }
+        thread.Join(5000);
+    }
+}

@@ -195,6 +195,12 @@ static class Program
                 }
             })
             { IsBackground = true }.Start();
+            // 授权不可用（未激活或过了宽限期）就先激活，激活成功才进控制台
+            if (!License.Usable())
+            {
+                using (ActivateForm af = new ActivateForm())
+                    if (af.ShowDialog() != DialogResult.OK) return;
+            }
             Application.Run(new MainForm());
         }
     }
