@@ -184,7 +184,7 @@ internal static class Setup
         {
             // Assumes every returned path starts with src. For example, src "C:\a\cfg" and f
             // "C:\a\cfg\x\y.json" give rel "x\y.json".
-            string rel = f.Substring(src.Length).TrimStart('\\');
+            string rel = f.Substring(src.Length).TrimStart('\\', '/');
             string dstFile = Path.Combine(dst, rel);
             string dstDir = Path.GetDirectoryName(dstFile);
             if (!Directory.Exists(dstDir)) Directory.CreateDirectory(dstDir);
