@@ -29,11 +29,10 @@ public class ConsoleTests
     public void ConsoleStartsTheServiceOnAFreePortAndShowsItsPage()
     {
         License.Api = "http://127.0.0.1:" + Kit.FreePort();
-        string cfg = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "app", "cs_console", "config", "cs_config.json");
         TcpListener busy = new TcpListener(IPAddress.Loopback, 0);
         busy.Start();
         int taken = ((IPEndPoint)busy.LocalEndpoint).Port;
-        File.WriteAllText(cfg, "{ \"port\": " + taken + " }");
+        string cfg = Kit.ConfigIn(System.AppDomain.CurrentDomain.BaseDirectory, "{ \"port\": " + taken + " }");
         UiThread ui;
         try { ui = new UiThread(() => new MainForm()); }
         finally { busy.Stop(); }

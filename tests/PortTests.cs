@@ -5,15 +5,6 @@ using Xunit;
 
 public class PortTests
 {
-    static string ConfigIn(string root, string json)
-    {
-        string dir = Path.Combine(root, "app", "cs_console", "config");
-        Directory.CreateDirectory(dir);
-        string cfg = Path.Combine(dir, "cs_config.json");
-        File.WriteAllText(cfg, json);
-        return cfg;
-    }
-
     static int ReadPort(string root) { return (int)Kit.Call(typeof(MainForm), null, "ReadPort", root); }
 
     [Fact]
@@ -21,9 +12,9 @@ public class PortTests
     {
         string root = Kit.TempDir();
         Assert.Equal(18800, ReadPort(root));
-        ConfigIn(root, "{ \"port\": 80 }");
+        Kit.ConfigIn(root, "{ \"port\": 80 }");
         Assert.Equal(18800, ReadPort(root));
-        ConfigIn(root, "{ \"port\": 19001 }");
+        Kit.ConfigIn(root, "{ \"port\": 19001 }");
         Assert.Equal(19001, ReadPort(root));
     }
 
@@ -31,7 +22,7 @@ public class PortTests
     public void WritePortRewritesEveryPort()
     {
         string root = Kit.TempDir();
-        string cfg = ConfigIn(root, "{ \"port\":18800, \"web\": { \"port\" : 18801 } }");
+        string cfg = Kit.ConfigIn(root, "{ \"port\":18800, \"web\": { \"port\" : 18801 } }");
         Kit.Call(typeof(MainForm), null, "WritePort", root, 19002);
         Assert.Equal("{ \"port\": 19002, \"web\": { \"port\": 19002 } }", File.ReadAllText(cfg));
     }

@@ -13,9 +13,7 @@ public class SetupTests
     {
         Registry.CurrentUser.DeleteSubKeyTree(WebView2Key, false);
         string target = Kit.TempDir();
-        string cfg = Path.Combine(target, "app", "cs_console", "config", "cs_config.json");
-        Directory.CreateDirectory(Path.GetDirectoryName(cfg));
-        File.WriteAllText(cfg, "{ \"port\": 19123 }");
+        string cfg = Kit.ConfigIn(target, "{ \"port\": 19123 }");
         string lastMsg = null;
         int lastPct = -1;
 

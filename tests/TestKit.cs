@@ -30,6 +30,16 @@ static class Kit
         return d;
     }
 
+    // 在 root 下写 app/cs_console/config/cs_config.json，返回它的路径
+    public static string ConfigIn(string root, string json)
+    {
+        string dir = Path.Combine(root, "app", "cs_console", "config");
+        Directory.CreateDirectory(dir);
+        string cfg = Path.Combine(dir, "cs_config.json");
+        File.WriteAllText(cfg, json);
+        return cfg;
+    }
+
     public static int FreePort()
     {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);
