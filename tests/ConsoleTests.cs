@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using Xunit;
@@ -29,9 +28,8 @@ public class ConsoleTests
     public void ConsoleStartsTheServiceOnAFreePortAndShowsItsPage()
     {
         License.Api = "http://127.0.0.1:" + Kit.FreePort();
-        TcpListener busy = new TcpListener(IPAddress.Loopback, 0);
-        busy.Start();
-        int taken = ((IPEndPoint)busy.LocalEndpoint).Port;
+        int taken;
+        TcpListener busy = Kit.Busy(out taken);
         string cfg = Kit.ConfigIn(System.AppDomain.CurrentDomain.BaseDirectory, "{ \"port\": " + taken + " }");
         UiThread ui;
         try { ui = new UiThread(() => new MainForm()); }

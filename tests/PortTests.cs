@@ -1,5 +1,4 @@
 using System.IO;
-using System.Net;
 using System.Net.Sockets;
 using Xunit;
 
@@ -30,9 +29,8 @@ public class PortTests
     [Fact]
     public void FindFreePortPassesABusyPort()
     {
-        TcpListener busy = new TcpListener(IPAddress.Loopback, 0);
-        busy.Start();
-        int p = ((IPEndPoint)busy.LocalEndpoint).Port;
+        int p;
+        TcpListener busy = Kit.Busy(out p);
         try
         {
             int free = (int)Kit.Call(typeof(MainForm), null, "FindFreePort", p);

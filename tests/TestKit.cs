@@ -40,12 +40,19 @@ static class Kit
         return cfg;
     }
 
-    public static int FreePort()
+    // 在 127.0.0.1 上占住一个空闲端口，Stop 之前它一直被占用
+    public static TcpListener Busy(out int port)
     {
         TcpListener l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
-        int p = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
+        port = ((IPEndPoint)l.LocalEndpoint).Port;
+        return l;
+    }
+
+    public static int FreePort()
+    {
+        int p;
+        Busy(out p).Stop();
         return p;
     }
 }
