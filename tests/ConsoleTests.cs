@@ -47,6 +47,11 @@ public class ConsoleTests
                     return web != null && web.Controls.Count > 0 && web.Controls[0].Text.Contains("端口 " + port);
                 });
             }, 30000));
+            // 关窗口只隐藏到托盘；关机、注销时不拦
+            FormClosingEventArgs user = new FormClosingEventArgs(CloseReason.UserClosing, false), shutdown = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            ui.Do(delegate { Kit.Call(typeof(MainForm), ui.Form, "OnFormClosing", user); Kit.Call(typeof(MainForm), ui.Form, "OnFormClosing", shutdown); });
+            Assert.True(user.Cancel);
+            Assert.False(shutdown.Cancel);
             ui.Do(delegate { Kit.Call(typeof(MainForm), ui.Form, "StopAll"); });
             Assert.True(UiThread.WaitFor(() => !(bool)Kit.Call(typeof(MainForm), null, "PortOpen", port), 5000));
             Kit.Call(typeof(MainForm), null, "WritePort", System.AppDomain.CurrentDomain.BaseDirectory, 18800);

@@ -110,9 +110,9 @@ class MainForm : Form {
     Activate();
   }
   protected override void OnFormClosing(FormClosingEventArgs e) {
-    // QuitApp sets quitting before Application.Exit; otherwise this handler would cancel the
-    // close.
-    if (!quitting) {     // 关窗口只是隐藏到托盘，值守继续跑
+    // QuitApp sets quitting before Application.Exit; otherwise a close by the user is cancelled.
+    // Shutdown and logoff are let through.
+    if (!quitting && e.CloseReason == CloseReason.UserClosing) {     // 关窗口只是隐藏到托盘，值守继续跑
       e.Cancel = true;
       Hide();
       try { tray.ShowBalloonTip(2500, "客服值守控制台", "已隐藏到右下角，值守继续运行。\n要彻底退出请右键这里选「退出」。", ToolTipIcon.Info); } catch {}
@@ -299,7 +299,7 @@ class MainForm : Form {
   }
 
   // 终止『启动器 + 由本程序拉起的所有子进程』：按 node 命令行里的脚本名 / cs_console 定位
-  void StopAll() {
+  internal void StopAll() {
     try {
       using (ManagementObjectSearcher sr = new ManagementObjectSearcher(
         "SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name='node.exe'")) {

@@ -130,6 +130,9 @@ static class Program
                 {
                     using (WebClient wc = new WebClient()) { wc.DownloadFile(url, tmp); }
                     Process.Start(tmp);
+                    // 安装程序要替换 runtime\node.exe，退出前停掉值守服务
+                    MainForm mf = owner as MainForm;
+                    if (mf != null) mf.StopAll();
                     Environment.Exit(0);
                 }
                 catch (Exception ex)

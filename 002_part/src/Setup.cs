@@ -149,7 +149,8 @@ internal static class Setup
     }
 
     // ---------- 重装前保留客户配置与密钥 ----------
-    static string UserBakRoot { get { return Path.Combine(AppDir, "_upgrade_bak"); } }
+    // 放在默认安装目录旁边而不是里面，在默认目录重装时不会被一起删掉
+    static string UserBakRoot { get { return AppDir + "_upgrade_bak"; } }
 
     static string PreviousInstallDir(string target)
     {
@@ -306,8 +307,8 @@ internal static class Setup
         }
         catch (Exception ex) { Log("备份客户数据失败（继续安装）: " + ex.Message); }
 
-        // 整个目录换新
-        try { if (Directory.Exists(target)) Directory.Delete(target, true); }
+        // 装过本程序的目录（有 CSGuard.exe）整个换新；别的目录只解压进去，不删里面原有的文件
+        try { if (File.Exists(Path.Combine(target, "CSGuard.exe"))) Directory.Delete(target, true); }
         catch (Exception ex) { Log("删除旧目录失败，改为覆盖安装: " + ex.GetType().Name + " " + ex.Message); }
         try { Directory.CreateDirectory(target); }
         catch (Exception ex)
@@ -561,7 +562,9 @@ internal class InstallForm : Form
               BeginInvoke(new Action(delegate()
               {
                 installed = true; installBtn.Visible = false; finishBtn.Visible = true;
-                  statusLbl.Text = "安装完成，已创建桌面快捷方式（使用说明在安装目录和开始菜单）。"; statusLbl.ForeColor = ACC;
+                  // 浏览器组件没装上时保留 Install 最后给的提示
+                  if (Setup.WebView2Installed()) statusLbl.Text = "安装完成，已创建桌面快捷方式（使用说明在安装目录和开始菜单）。";
+                  statusLbl.ForeColor = ACC;
                   pathHint.Text = "安装位置：" + target;
                   // A failed launch is ignored. The install has already succeeded.
                   if (runAfter) { try { Process.Start(Path.Combine(target, "CSGuard.exe")); } catch { } }
