@@ -22,12 +22,12 @@ class ActivateForm : Form
         Font = new Font("Microsoft YaHei", 9.5F);
         try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-        Label t = new Label();
-        t.Text = "激活后才能使用值守功能";
-        t.Font = new Font("Microsoft YaHei", 15F, FontStyle.Bold);
-        t.ForeColor = Color.FromArgb(232, 236, 244);
-        t.SetBounds(34, 28, 480, 34);
-        Controls.Add(t);
+        Label title = new Label();
+        title.Text = "激活后才能使用值守功能";
+        title.Font = new Font("Microsoft YaHei", 15F, FontStyle.Bold);
+        title.ForeColor = Color.FromArgb(232, 236, 244);
+        title.SetBounds(34, 28, 480, 34);
+        Controls.Add(title);
 
         Label sub = new Label();
         sub.Text = "请输入购买时拿到的卡号，一张卡绑定一台电脑。";
@@ -35,11 +35,11 @@ class ActivateForm : Form
         sub.SetBounds(34, 66, 480, 22);
         Controls.Add(sub);
 
-        Label l1 = new Label();
-        l1.Text = "卡号";
-        l1.ForeColor = Color.FromArgb(139, 152, 171);
-        l1.SetBounds(34, 112, 60, 22);
-        Controls.Add(l1);
+        Label keyLbl = new Label();
+        keyLbl.Text = "卡号";
+        keyLbl.ForeColor = Color.FromArgb(139, 152, 171);
+        keyLbl.SetBounds(34, 112, 60, 22);
+        Controls.Add(keyLbl);
 
         box = new TextBox();
         box.SetBounds(34, 136, 488, 32);
@@ -66,20 +66,20 @@ class ActivateForm : Form
         status.ForeColor = Color.FromArgb(245, 158, 11);
         Controls.Add(status);
 
-        Label l2 = new Label();
-        l2.Text = "本机机器码（报给客服）：" + License.MachineId();
-        l2.ForeColor = Color.FromArgb(96, 110, 130);
-        l2.Font = new Font("Consolas", 8F);
-        l2.SetBounds(34, 300, 488, 20);
-        l2.Cursor = Cursors.Hand;
-        l2.Click += delegate { try { Clipboard.SetText(License.MachineId()); status.Text = "机器码已复制"; } catch { } };
-        Controls.Add(l2);
+        Label machineLbl = new Label();
+        machineLbl.Text = "本机机器码（报给客服）：" + License.MachineId();
+        machineLbl.ForeColor = Color.FromArgb(96, 110, 130);
+        machineLbl.Font = new Font("Consolas", 8F);
+        machineLbl.SetBounds(34, 300, 488, 20);
+        machineLbl.Cursor = Cursors.Hand;
+        machineLbl.Click += delegate { try { Clipboard.SetText(License.MachineId()); status.Text = "机器码已复制"; } catch { } };
+        Controls.Add(machineLbl);
 
-        Label l3 = new Label();
-        l3.Text = "遇到问题请加微信 demo_support\n或发邮件 support@support.example";
-        l3.ForeColor = Color.FromArgb(96, 110, 130);
-        l3.SetBounds(34, 330, 492, 44);
-        Controls.Add(l3);
+        Label contactLbl = new Label();
+        contactLbl.Text = "遇到问题请加微信 demo_support\n或发邮件 support@support.example";
+        contactLbl.ForeColor = Color.FromArgb(96, 110, 130);
+        contactLbl.SetBounds(34, 330, 492, 44);
+        Controls.Add(contactLbl);
     }
 
     void DoActivate()

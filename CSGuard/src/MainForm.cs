@@ -50,12 +50,12 @@ class MainForm : Form {
     // ---- 端口：优先读配置，若被占用则自动改成下一个空闲端口 ----
     PORT = ReadPort(root);
     if (PortInUse(PORT)) {
-      int free2 = FindFreePort(PORT + 1);
-      if (free2 != PORT) {
-        Program.Log("端口 " + PORT + " 已被占用，自动改用 " + free2);
+      int free = FindFreePort(PORT + 1);
+      if (free != PORT) {
+        Program.Log("端口 " + PORT + " 已被占用，自动改用 " + free);
         // Saved back so the next ReadPort sees the same port.
-        WritePort(root, free2);
-        PORT = free2;
+        WritePort(root, free);
+        PORT = free;
       }
     }
     URL = "http://127.0.0.1:" + PORT;

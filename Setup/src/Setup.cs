@@ -89,21 +89,21 @@ internal static class Setup
             });
             // The shortcut object is late-bound COM, so its properties are set through
             // InvokeMember.
-            Type T = sc.GetType();
-            T.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] {
+            Type scType = sc.GetType();
+            scType.InvokeMember("TargetPath", BindingFlags.SetProperty, null, sc, new object[] {
                 target
             });
-            T.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] {
+            scType.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, sc, new object[] {
                 workDir
             });
-            T.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] {
+            scType.InvokeMember("Description", BindingFlags.SetProperty, null, sc, new object[] {
                 desc
             });
             // ",0" selects the first icon resource in the target file.
-            T.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] {
+            scType.InvokeMember("IconLocation", BindingFlags.SetProperty, null, sc, new object[] {
                 target + ",0"
             });
-            T.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
+            scType.InvokeMember("Save", BindingFlags.InvokeMethod, null, sc, null);
         }
         finally { Marshal.ReleaseComObject(o); }
     }
@@ -358,12 +358,11 @@ internal static class Setup
 
         // 桌面快捷方式
         progress("正在创建快捷方式…", 84);
-        // This is the path of the executable. It is used as the shortcut target, the icon source
-        // and the uninstall DisplayIcon.
-        string lnk = Path.Combine(target, "CSGuard.exe");
+        // Used as the shortcut target, the icon source and the uninstall DisplayIcon.
+        string exePath = Path.Combine(target, "CSGuard.exe");
         string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
         // A failed shortcut is ignored, so it never fails the install.
-        try { CreateShortcut(Path.Combine(desktop, "客服值守控制台.lnk"), lnk, target, APP_NAME); } catch { }
+        try { CreateShortcut(Path.Combine(desktop, "客服值守控制台.lnk"), exePath, target, APP_NAME); } catch { }
 
         // 开始菜单项
         string startMenuDir;
@@ -371,7 +370,7 @@ internal static class Setup
         {
             startMenuDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), APP_NAME);
             Directory.CreateDirectory(startMenuDir);
-            CreateShortcut(Path.Combine(startMenuDir, "客服值守控制台.lnk"), lnk, target, APP_NAME);
+            CreateShortcut(Path.Combine(startMenuDir, "客服值守控制台.lnk"), exePath, target, APP_NAME);
             CreateShortcut(Path.Combine(startMenuDir, "卸载 " + APP_NAME + ".lnk"), Path.Combine(target, "卸载.bat"), target, "卸载");
             // 使用说明
             try { CreateShortcut(Path.Combine(startMenuDir, "使用说明.lnk"), Path.Combine(target, "使用说明.pdf"), target, "使用说明"); } catch { }
@@ -389,7 +388,7 @@ internal static class Setup
                 uk.SetValue("DisplayName", APP_NAME);
                 uk.SetValue("DisplayVersion", APP_VER);
                 uk.SetValue("Publisher", PUBLISHER);
-                uk.SetValue("DisplayIcon", lnk);
+                uk.SetValue("DisplayIcon", exePath);
                 uk.SetValue("InstallLocation", target);
                 // Quoted because the path can contain spaces.
                 uk.SetValue("UninstallString", "\"" + Path.Combine(target, "卸载.bat") + "\"");
@@ -406,7 +405,7 @@ internal static class Setup
         {
             // When autostart is unchecked, a startup shortcut left by an earlier install is
             // removed.
-            if (autostart) CreateShortcut(startupLnk, lnk, target, APP_NAME);
+            if (autostart) CreateShortcut(startupLnk, exePath, target, APP_NAME);
             else if (File.Exists(startupLnk)) File.Delete(startupLnk);
         }
         catch { }
