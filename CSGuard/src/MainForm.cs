@@ -62,10 +62,10 @@ class MainForm : Form {
 
     Text = "客服值守控制台";
     StartPosition = FormStartPosition.CenterScreen;
-    Size = new System.Drawing.Size(1400, 900);
-    MinimumSize = new System.Drawing.Size(1024, 680);
+    Size = new Size(1400, 900);
+    MinimumSize = new Size(1024, 680);
     BackColor = Color.FromArgb(7, 10, 17);
-    try { this.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
+    try { this.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
 
     mask = new Label();
     mask.Dock = DockStyle.Fill;
@@ -90,7 +90,7 @@ class MainForm : Form {
   // ---------------- 系统托盘 ----------------
   void BuildTray() {
     tray = new NotifyIcon();
-    try { tray.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
+    try { tray.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
     catch { tray.Icon = SystemIcons.Application; }
     tray.Text = "客服值守控制台（运行中）";
     tray.Visible = true;
@@ -219,7 +219,7 @@ class MainForm : Form {
     Controls.Add(web);
     web.BringToFront();
 
-    try { System.IO.Directory.CreateDirectory(System.IO.Path.Combine(root, "data")); } catch { }
+    try { Directory.CreateDirectory(Path.Combine(root, "data")); } catch { }
     // The continuation runs off the UI thread, so every control access goes through BeginInvoke.
     web.EnsureCoreWebView2Async(null).ContinueWith(delegate(Task tt) {
       try { if (!this.IsHandleCreated) return; this.BeginInvoke((Action)delegate {

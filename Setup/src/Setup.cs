@@ -521,7 +521,7 @@ internal class InstallForm : Form
         b.FlatStyle = FlatStyle.Flat;
         b.FlatAppearance.BorderSize = primary ? 0 : 1;
         b.FlatAppearance.BorderColor = Color.FromArgb(255, 255, 255, 40);
-        b.BackColor = primary ? Color.FromArgb(34, 211, 238) : CARD;
+        b.BackColor = primary ? ACC : CARD;
         b.ForeColor = primary ? Color.FromArgb(4, 18, 26) : INK;
         b.Font = new Font("Microsoft YaHei", 10f, primary ? FontStyle.Bold : FontStyle.Regular);
         b.Cursor = Cursors.Hand;
